@@ -12,5 +12,14 @@ namespace Updater.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8080/version.json")]
+        public string VersionURL {
+            get {
+                return ((string)(this["VersionURL"]));
+            }
+        }
     }
 }
