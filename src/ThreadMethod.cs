@@ -181,7 +181,7 @@ namespace Updater
                             IsResumeDownloadSupported = true;
                         }
                     }
-                    else if (!string.IsNullOrEmpty(eTag))
+                    if (!IsResumeDownloadSupported && !string.IsNullOrEmpty(eTag))
                     {
                         File.WriteAllText(etagFileName, eTag);
                     }
