@@ -1,0 +1,54 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Updater.Tests
+{
+    // Runs stubs/update_server.py on 127.0.0.1 with a free port, serving a new empty folder.
+    public sealed class StubServer : IDisposable
+    {
+        public static readonly string Top = FindTop(AppDomain.CurrentDomain.BaseDirectory);
+        public readonly string Folder = NewFolder();
+        public readonly int Port = FreePort();
+        private readonly Process process;
+
+        public StubServer()
+        {
+            process = Process.Start(new ProcessStartInfo("python3", $"\"{Top}/stubs/update_server.py\" \"{Folder}\" {Port}") { UseShellExecute = false });
+            for (int i = 0; i < 100; i++)
+            {
+                try { new TcpClient("127.0.0.1", Port).Close(); return; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+        }
+
+        public string Url(string name) => $"http://127.0.0.1:{Port}/{name}";
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "updater-tests", Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        private static string FindTop(string dir) => Directory.Exists(Path.Combine(dir, "stubs")) ? dir : FindTop(Path.GetDirectoryName(dir.TrimEnd('/')));
+    }
+}
