@@ -33,12 +33,14 @@ namespace Updater.Tests
             return package;
         }
 
+        private static IEnumerable<string> Names(string folder) => Directory.GetFileSystemEntries(folder).Select(Path.GetFileName).OrderBy(n => n);
+
         [Fact]
         public void VersionCheckReadsTheServersAnswerOrGivesNull()
         {
             using (StubServer server = new StubServer())
             {
-                File.WriteAllText(Path.Combine(server.Folder, "version.json"), "{\"retCode\":\"0\",\"url\":\"" + server.Url("update.zip") + "\"}");
+                server.ServeVersion();
                 File.WriteAllText(Path.Combine(server.Folder, "page.html"), "<html>no update</html>");
                 Settings.Default["VersionURL"] = server.Url("version.json");
                 LitJson.JsonData info = Common.GetAppVersion();
@@ -60,7 +62,7 @@ namespace Updater.Tests
                 byte[] package = ServePackage(server);
                 Assert.True(Worker(false).DownloadFilePackage(server.Url("update.zip")));
                 Assert.Equal(package, File.ReadAllBytes("update.zip"));
-                Assert.Equal(new[] { "update.zip" }, Directory.GetFiles(".").Select(Path.GetFileName));
+                Assert.Equal(new[] { "update.zip" }, Names("."));
                 Assert.Equal(1000, progress.Max());
                 Assert.Contains(Resources.Down, labels);
             }
@@ -89,7 +91,7 @@ namespace Updater.Tests
                 Assert.True(worker.DownloadFilePackage(url));
                 Assert.Equal(package.Length - 1000, worker.downloaded);
                 Assert.Equal(package, File.ReadAllBytes("update.zip"));
-                Assert.Equal(new[] { "update.zip" }, Directory.GetFiles(".").Select(Path.GetFileName));
+                Assert.Equal(new[] { "update.zip" }, Names("."));
             }
         }
 
@@ -105,7 +107,7 @@ namespace Updater.Tests
                 File.WriteAllText(Path.Combine(folder, name), name);
             }
             Common.DeleteFolder(folder);
-            Assert.Equal(kept.OrderBy(n => n), Directory.GetFileSystemEntries(folder).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(kept.OrderBy(n => n), Names(folder));
         }
 
         [Fact]
@@ -137,7 +139,7 @@ namespace Updater.Tests
                         }
                     }
                 }
-                File.WriteAllText(Path.Combine(server.Folder, "version.json"), "{\"retCode\":\"0\",\"url\":\"" + server.Url("update.zip") + "\"}");
+                server.ServeVersion();
 
                 Process old = Process.Start(new ProcessStartInfo(Path.Combine(app, "MainApp.exe")) { UseShellExecute = false });
                 Process updater = Process.Start(new ProcessStartInfo("mono", "Updater.exe") { UseShellExecute = false, WorkingDirectory = app });
@@ -149,7 +151,7 @@ namespace Updater.Tests
                 Assert.True(ended);
                 Assert.True(old.HasExited);
                 Assert.Single(started);
-                Assert.Equal(new[] { "MainApp.exe", "sub" }.Concat(Common.ignoreList).OrderBy(n => n), Directory.GetFileSystemEntries(app).Select(Path.GetFileName).OrderBy(n => n));
+                Assert.Equal(new[] { "MainApp.exe", "sub" }.Concat(Common.ignoreList).OrderBy(n => n), Names(app));
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(app, "sub", "new.txt")));
                 Assert.Equal(own, Common.ignoreList.Select(name => File.ReadAllBytes(Path.Combine(app, name))));
                 Assert.False(File.Exists(Path.Combine(top, "outside.txt")));

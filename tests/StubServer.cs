@@ -27,6 +27,8 @@ namespace Updater.Tests
 
         public string Url(string name) => $"http://127.0.0.1:{Port}/{name}";
 
+        public void ServeVersion() => File.WriteAllText(Path.Combine(Folder, "version.json"), "{\"retCode\":\"0\",\"url\":\"" + Url("update.zip") + "\"}");
+
         public void Dispose()
         {
             process.Kill();
