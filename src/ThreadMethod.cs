@@ -80,7 +80,7 @@ namespace Updater
 
             try
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(URL);
                 if (IsResumeDownloadSupported)
                 {
@@ -89,6 +89,11 @@ namespace Updater
                     mode = FileMode.Append;
                 }
                 response = (HttpWebResponse)webRequest.GetResponse();
+                if (response.StatusCode != HttpStatusCode.PartialContent)
+                {
+                    IsResumeDownloadSupported = false;
+                    mode = FileMode.Create;
+                }
                 st = response.GetResponseStream();
                 threadSetLabelTextEvent(Resources.Down, new EventArgs());
                 totalBytes = (int)response.ContentLength;

@@ -2,9 +2,11 @@
 # Stand-in update server for the updater: serves the files of one folder on 127.0.0.1, each with an ETag
 # that changes with the file and with byte ranges ("Range: bytes=N-" answers 206 from byte N).
 # The version information is the file version.json in that folder, next to the package it names.
-# Usage: python3 update_server.py FOLDER PORT
+# With a certificate and its key it serves HTTPS instead.
+# Usage: python3 update_server.py FOLDER PORT [CERTFILE KEYFILE]
 import http.server
 import os
+import ssl
 import sys
 
 folder, port = sys.argv[1], int(sys.argv[2])
@@ -37,4 +39,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.wfile.write(data[start:])
 
 
-http.server.ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
+server = http.server.ThreadingHTTPServer(("127.0.0.1", port), Handler)
+if len(sys.argv) > 4:
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(sys.argv[3], sys.argv[4])
+    server.socket = context.wrap_socket(server.socket, server_side=True)
+server.serve_forever()

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
 using Updater.Properties;
 using Xunit;
 
@@ -66,6 +68,16 @@ namespace Updater.Tests
                 Assert.Equal(1000, progress.Max());
                 Assert.Contains(Resources.Down, labels);
             }
+
+            // Over HTTPS too, from a server that takes TLS 1.2 and newer alone.
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            using (StubServer server = new StubServer(true))
+            {
+                byte[] package = ServePackage(server);
+                Task<bool> download = Task.Run(() => Worker(false).DownloadFilePackage(server.Url("update.zip")));
+                Assert.True(download.Wait(30000) && download.Result);
+                Assert.Equal(package, File.ReadAllBytes("update.zip"));
+            }
         }
 
         [Fact]
@@ -92,6 +104,30 @@ namespace Updater.Tests
                 Assert.Equal(package.Length - 1000, worker.downloaded);
                 Assert.Equal(package, File.ReadAllBytes("update.zip"));
                 Assert.Equal(new[] { "update.zip" }, Names("."));
+
+                // A server that ignores the range sends the whole package, which replaces the part.
+                HttpListener listener = new HttpListener();
+                string prefix = $"http://127.0.0.1:{StubServer.FreePort()}/";
+                listener.Prefixes.Add(prefix);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        try
+                        {
+                            HttpListenerContext context = listener.GetContext();
+                            context.Response.AddHeader("ETag", eTag);
+                            context.Response.Close(package, false);
+                        }
+                        catch (Exception) { }
+                    }
+                });
+                File.WriteAllBytes("update.zip.tmp", package.Take(1000).ToArray());
+                File.WriteAllText("update.zip.etag", eTag);
+                Assert.True(Worker(false).DownloadFilePackage(prefix + "update.zip"));
+                listener.Close();
+                Assert.Equal(package, File.ReadAllBytes("update.zip"));
             }
         }
 

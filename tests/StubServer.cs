@@ -15,9 +15,20 @@ namespace Updater.Tests
         public readonly int Port = FreePort();
         private readonly Process process;
 
-        public StubServer()
+        private readonly string scheme = "http";
+
+        // With https, the server answers over TLS with a new self-signed certificate.
+        public StubServer(bool https = false)
         {
-            process = Process.Start(new ProcessStartInfo("python3", $"\"{Top}/stubs/update_server.py\" \"{Folder}\" {Port}") { UseShellExecute = false });
+            string arguments = $"\"{Top}/stubs/update_server.py\" \"{Folder}\" {Port}";
+            if (https)
+            {
+                scheme = "https";
+                string keys = NewFolder();
+                Process.Start(new ProcessStartInfo("openssl", $"req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -out \"{keys}/cert.pem\" -keyout \"{keys}/key.pem\"") { UseShellExecute = false }).WaitForExit();
+                arguments += $" \"{keys}/cert.pem\" \"{keys}/key.pem\"";
+            }
+            process = Process.Start(new ProcessStartInfo("python3", arguments) { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
             {
                 try { new TcpClient("127.0.0.1", Port).Close(); return; }
@@ -25,7 +36,7 @@ namespace Updater.Tests
             }
         }
 
-        public string Url(string name) => $"http://127.0.0.1:{Port}/{name}";
+        public string Url(string name) => $"{scheme}://127.0.0.1:{Port}/{name}";
 
         public void ServeVersion() => File.WriteAllText(Path.Combine(Folder, "version.json"), "{\"retCode\":\"0\",\"url\":\"" + Url("update.zip") + "\"}");
 
