@@ -49,16 +49,14 @@ namespace Updater
         {
             Common.DeleteFolder(currentDirectory);
 
-            string ttt = Convert.ToString(Resources.ESLZIP);
             setLabelDelegate dl = setLabelText;
             if (!threadMethod.IsCancel)
             {
-                m_Form.Invoke(dl, ttt);
+                m_Form.Invoke(dl, Resources.ESLZIP);
             }
             try
             {
                 string fileName = System.IO.Path.Combine(currentDirectory, ZipFile);
-                string directory = currentDirectory;
                 System.IO.Compression.ZipStorer zipStorer = System.IO.Compression.ZipStorer.Open(fileName, System.IO.FileAccess.Read);
                 System.Collections.Generic.List<System.IO.Compression.ZipStorer.ZipFileEntry> ls = zipStorer.ReadCentralDir();
                 int pos = 0;
@@ -67,14 +65,14 @@ namespace Updater
                     string fpath = System.IO.Path.GetDirectoryName(entry.FilenameInZip);
                     string fname = System.IO.Path.GetFileName(entry.FilenameInZip);
                     if (!Common.ignoreList.Contains(fname)) {
-                        if (!IsInsideFolder(directory, System.IO.Path.Combine(directory, entry.FilenameInZip))) continue;
-                        string fd = System.IO.Path.Combine(directory, fpath);
+                        if (!IsInsideFolder(currentDirectory, System.IO.Path.Combine(currentDirectory, entry.FilenameInZip))) continue;
+                        string fd = System.IO.Path.Combine(currentDirectory, fpath);
                         if (!System.IO.Directory.Exists(fd)) System.IO.Directory.CreateDirectory(fd);
-                        string fp = System.IO.Path.Combine(directory, entry.FilenameInZip);
+                        string fp = System.IO.Path.Combine(currentDirectory, entry.FilenameInZip);
                         zipStorer.ExtractFile(entry, fp);
                         pos++;
                         m_Form.Invoke(dl, Resources.Extract + " " + fname);
-                        ThreadUpdateProgress((int)(((float)pos / (float)ls.Count) * 1000), new EventArgs());
+                        ThreadUpdateProgress((int)(((float)pos / ls.Count) * 1000), new EventArgs());
                     }
                 }
                 zipStorer.Close();

@@ -50,7 +50,7 @@ namespace Updater
                     return;
                 }
 
-                threadUnzip((Object)(new object()), new EventArgs());
+                threadUnzip(new object(), new EventArgs());
             }
             else
             {
@@ -109,18 +109,18 @@ namespace Updater
                     float nowValue = 0;
                     if (IsResumeDownloadSupported)
                     {
-                        nowValue = ((float)downloaded + (float)fileInfo.Length) / ((float)totalBytes + (float)fileInfo.Length);
+                        nowValue = ((float)downloaded + fileInfo.Length) / ((float)totalBytes + fileInfo.Length);
                     }
                     else
                     {
-                        nowValue = (float)downloaded / (float)totalBytes;
+                        nowValue = (float)downloaded / totalBytes;
                     }
                     threadUpdateProgress((int)(nowValue * 1000), new EventArgs());
 
                 }
                 if (IsCancel)
                 {
-                    threadSetLabelTextEvent((Object)(Resources.CAN + " " + Resources.Down + "?"), new EventArgs());
+                    threadSetLabelTextEvent(Resources.CAN + " " + Resources.Down + "?", new EventArgs());
                 }
                 else if (byteSize >= 0)
                 {
