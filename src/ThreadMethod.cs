@@ -101,7 +101,7 @@ namespace Updater
                 long sumBytes = 0;
                 fs = new FileStream(tmpFile, mode);
                 int byteSize;
-                while ((byteSize = st.Read(buffer, 0, 10 * 1024)) > 0 && !IsCancel)
+                while ((byteSize = st.Read(buffer, 0, buffer.Length)) > 0 && !IsCancel)
                 {
                     fs.Write(buffer, 0, byteSize);
                     sumBytes += byteSize;
