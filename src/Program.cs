@@ -101,11 +101,11 @@ namespace Updater
 
         private static void ThreadSetLabelText(object sender, EventArgs e)
         {
-            string ttt = Convert.ToString(sender);
+            string text = Convert.ToString(sender);
             setLabelDelegate dl = setLabelText;
             if (!threadMethod.IsCancel)
             {
-                m_Form.Invoke(dl, ttt);
+                m_Form.Invoke(dl, text);
             }
         }
 

@@ -14,7 +14,7 @@ namespace Updater
         public event EventHandler threadSetLabelTextEvent;
         public event EventHandler threadUnzip;
 
-        private int GetDTX2020Process()
+        private int GetDTX2020ProcessId()
         {
             foreach (Process p in Process.GetProcesses())
             {
@@ -30,7 +30,7 @@ namespace Updater
         {
             if (DownloadFilePackage(Program.ZipURL))
             {
-                int processID = GetDTX2020Process();
+                int processID = GetDTX2020ProcessId();
                 if (processID != -1)
                 {
                     Process.GetProcessById(processID).Kill();
@@ -39,7 +39,7 @@ namespace Updater
 
                 for (int i = 0; i < 5; i++)
                 {
-                    processID = GetDTX2020Process();
+                    processID = GetDTX2020ProcessId();
                     if (processID == -1) break;
                     MessageBox.Show(Resources.ESLMUST, Resources.TitleBox);
                 }
